@@ -354,7 +354,7 @@ namespace BrigadeModMenu
                 : Numbers.Unbounded(whole);
             var item = Numbers.Item(label, steps,
                 () => Convert.ToSingle(s.Get(), CultureInfo.InvariantCulture),
-                v => s.Set(Convert.ChangeType(whole ? Math.Round(v) : v, s.Type, CultureInfo.InvariantCulture)));
+                v => s.Set(Convert.ChangeType(whole ? Math.Round(v) : v, s.Type, CultureInfo.InvariantCulture)), null, null);
             item.IsDefault = reset; item.Reset = back;
             return item;
         }
