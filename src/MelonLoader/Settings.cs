@@ -329,6 +329,8 @@ namespace BrigadeModMenu
                     IsDefault = reset, Reset = back,
                 };
 
+            // A KeyCode is an enum too, but a hotkey gets no row here.
+            if (s.Type == typeof(KeyCode)) return null;
             string[] names = s.Type.IsEnum ? Enum.GetNames(s.Type) : s.Choices;
             if (names != null && names.Length > 0)
                 return new OptionItem
@@ -341,8 +343,6 @@ namespace BrigadeModMenu
                         : Convert.ChangeType(names[i], s.Type, CultureInfo.InvariantCulture)),
                     IsDefault = reset, Reset = back,
                 };
-
-            if (s.Type == typeof(KeyCode)) return null;
 
             bool whole = s.Type == typeof(int) || s.Type == typeof(long)
                       || s.Type == typeof(short) || s.Type == typeof(byte);

@@ -157,6 +157,9 @@ namespace UnityEngine
                 Components[0] = rect;
                 return (T)(object)rect;
             }
+            // A component that requires a RectTransform gets one, as the engine adds it.
+            foreach (RequireComponent r in typeof(T).GetCustomAttributes(typeof(RequireComponent), true))
+                if (r.Type == typeof(RectTransform)) AddComponent<RectTransform>();
             return Attach(Create<T>());
         }
 
@@ -205,9 +208,16 @@ namespace UnityEngine
             var t = transform;
             for (var i = t.childCount - 1; i >= 0; i--) DestroyImmediate(t.GetChild(i).gameObject);
             t.Detach();
-            foreach (var c in Components.ToArray()) c.OnDestroyed();
+            foreach (var c in Components.ToArray()) c.Forget();
             base.OnDestroyed();
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type Type { get; }
+        public RequireComponent(Type type) => Type = type;
     }
 
     public class Component : Object
@@ -227,7 +237,7 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
-            if (this is Transform && !Owner.WasCollected && Owner.Components.Contains(this) && Owner.transform == this)
+            if (this is Transform)
                 throw new InvalidOperationException("a Transform can't be destroyed on its own");
             Owner.RemoveComponent(this);
             base.OnDestroyed();

@@ -203,6 +203,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;

@@ -10,6 +10,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
@@ -48,6 +49,7 @@ namespace UnityEngine.UI
         public float colorMultiplier, fadeDuration;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour, IPointerClickHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
@@ -106,6 +108,7 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float input) => value = input;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
@@ -118,13 +121,16 @@ namespace UnityEngine.UI
         public bool inertia { get; set; } = true;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour { }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
         public bool showMaskGraphic { get; set; } = true;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
@@ -134,6 +140,7 @@ namespace UnityEngine.UI
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new();
@@ -213,6 +220,7 @@ namespace UnityEngine.UI
         protected override int MainAxis => 0;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
@@ -220,6 +228,7 @@ namespace UnityEngine.UI
         public FitMode verticalFit { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class AspectRatioFitter : UIBehaviour { }
 
     /// <summary>Something that reports a preferred size to the layout (texts do).</summary>
