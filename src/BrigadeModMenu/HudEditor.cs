@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BrigadeModMenu.UI;
 using TMPro;
 using UnityEngine;
@@ -43,7 +44,7 @@ public static class HudEditor {
         if (element == null || string.IsNullOrEmpty(element.Name)) throw new ArgumentException("A HUD element needs a name");
         Elements.RemoveAll(e => e.Name == element.Name);
         Elements.Add(element);
-        if (Menu.Pages is var pages && !((List<Page>)pages).Exists(p => p.Id == PageId))
+        if (!Menu.Pages.Any(p => p.Id == PageId))
             Menu.Register(PageId, "HUD layout")
                 .Button("Edit the HUD layout", Open)
                 .Note(() => File.Exists(HudRecording.Path) ? "" : "Play a mission once, so the HUD can be recorded for the editor.");
