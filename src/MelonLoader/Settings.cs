@@ -486,7 +486,7 @@ namespace BrigadeModMenu
                 }
                 // A mod with keybinds gets them on its page, even without a visible config row.
                 if (Keybinds.Of(page.Id).Count > 0)
-                    page.Keybinds(page.Id);
+                    page.Keybinds(page.Id, null, false);
                 // A page is kept only if something was added to it.
                 if (page.Items.Count > 0) pages.Add(page);
             }
