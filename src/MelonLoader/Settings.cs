@@ -485,8 +485,9 @@ namespace BrigadeModMenu
                     foreach (var it in items) page.AddQuiet(it);
                 }
                 // A mod with keybinds gets them on its page, even without a visible config row.
+                // Added quietly like the rows above, so building the page doesn't move Menu.Version.
                 if (Keybinds.Of(page.Id).Count > 0)
-                    page.Keybinds(page.Id);
+                    page.Keybinds(page.Id, null, false);
                 // A page is kept only if something was added to it.
                 if (page.Items.Count > 0) pages.Add(page);
             }
