@@ -481,7 +481,10 @@ namespace BrigadeModMenu
 
                     // Counts every section seen, so a header still shows when the only other
                     // section was dropped.
-                    if (names.Count > 1) page.AddQuiet(new HeaderItem { Label = () => section });
+                    // The header reads the section's Category tag (a MelonPreferences category's
+                    // display name) when its first entry has one, else the section name.
+                    string head = Tag<string>(es[0].entry, "Category") is { Length: > 0 } c ? c : section;
+                    if (names.Count > 1) page.AddQuiet(new HeaderItem { Label = () => head });
                     foreach (var it in items) page.AddQuiet(it);
                 }
                 // A mod with keybinds gets them on its page, even without a visible config row.
