@@ -454,7 +454,7 @@ namespace BrigadeModMenu
                 foreach (var kv in plugin.Config)
                 {
                     var e = kv.Value; var sec = kv.Key.Section;
-                    if (e == null || Hidden(e) || Menu.IsClaimed(sec)) continue;
+                    if (e == null || Hidden(e) || Menu.IsClaimed(plugin.Config.ConfigFilePath, sec)) continue;
                     // Sections keep the order in which they are first seen.
                     if (!rows.TryGetValue(sec, out var l)) { rows[sec] = l = new(); names.Add(sec); }
                     l.Add((e, Order(e), seq++));
@@ -481,10 +481,14 @@ namespace BrigadeModMenu
 
                     // Counts every section seen, so a header still shows when the only other
                     // section was dropped.
-                    if (names.Count > 1) page.AddQuiet(new HeaderItem { Label = () => section });
+                    // The header reads the section's Category tag (a MelonPreferences category's
+                    // display name) when its first entry has one, else the section name.
+                    string head = Tag<string>(es[0].entry, "Category") is { Length: > 0 } c ? c : section;
+                    if (names.Count > 1) page.AddQuiet(new HeaderItem { Label = () => head });
                     foreach (var it in items) page.AddQuiet(it);
                 }
                 // A mod with keybinds gets them on its page, even without a visible config row.
+                // Added quietly like the rows above, so building the page doesn't move Menu.Version.
                 if (Keybinds.Of(page.Id).Count > 0)
                     page.Keybinds(page.Id, null, false);
                 // A page is kept only if something was added to it.
