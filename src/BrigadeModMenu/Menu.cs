@@ -7,8 +7,8 @@ namespace BrigadeModMenu;
 /// <see cref="Version"/> moves.</summary>
 public static class Menu {
     private static readonly List<Page> Registered = new List<Page>();
-    /// <summary>Config sections drawn by a mod's own page, by config file path and section, left off the automatic pages.</summary>
-    private static readonly HashSet<(string?, string)> Claimed = new HashSet<(string?, string)>();
+    /// <summary>Config sections drawn by a mod's own page, left off the automatic pages.</summary>
+    private static readonly HashSet<string> Claimed = new HashSet<string>();
 
     /// <summary>Moves on every change to a page or to the set of pages.</summary>
     public static int Version { get; internal set; } = 0;
@@ -27,11 +27,11 @@ public static class Menu {
     }
     public static Page Register(string modId, string title) => Register(modId, () => title);
 
-    internal static void HideCategory(string? file, string section) {
-        if (Claimed.Add((file, section))) Version++;
+    internal static void HideCategory(string section) {
+        if (Claimed.Add(section)) Version++;
     }
 
-    internal static bool IsClaimed(string? file, string section) => Claimed.Contains((file, section));
+    internal static bool IsClaimed(string section) => Claimed.Contains(section);
 
     /// <summary>Open menus rebuild, for instance in a new language.</summary>
     internal static void Refresh() => Version++;

@@ -145,7 +145,7 @@ public sealed class Page {
         if (entry == null) return this;
         // The section is hidden before the row is built, so it stays hidden even when ItemFor
         // returns null.
-        Menu.HideCategory(entry.ConfigFile?.ConfigFilePath, entry.Definition.Section);
+        Menu.HideCategory(entry.Definition.Section);
         var item = Settings.ItemFor(Settings.From(entry), label);
         return item != null ? Add(item) : this;
     }

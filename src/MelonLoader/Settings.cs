@@ -454,7 +454,7 @@ namespace BrigadeModMenu
                 foreach (var kv in plugin.Config)
                 {
                     var e = kv.Value; var sec = kv.Key.Section;
-                    if (e == null || Hidden(e) || Menu.IsClaimed(plugin.Config.ConfigFilePath, sec)) continue;
+                    if (e == null || Hidden(e) || Menu.IsClaimed(sec)) continue;
                     // Sections keep the order in which they are first seen.
                     if (!rows.TryGetValue(sec, out var l)) { rows[sec] = l = new(); names.Add(sec); }
                     l.Add((e, Order(e), seq++));
