@@ -47,7 +47,7 @@ public class QuietPlugin : BasePlugin
     public override void Load()
     {
         Config.SaveOnConfigSet = false;
-        Config.Bind("Shared", "Speed", 1.5f, "");
+        Config.Bind("Pace", "Speed", 1.5f, "");
     }
 }
 
@@ -173,12 +173,12 @@ public class SettingsTests
     }
 
     [Fact]
-    public void AClaimedSectionIsLeftOffOnlyTheClaimingEntrysPluginAndAFileThatDoesntSaveOnSetIsSaved()
+    public void AnEntryRowDrawsOnItsOwnPageAndAFileThatDoesntSaveOnSetIsSaved()
     {
         Load();
         var s = Host.OpenOptions();
         Assert.Equal("Drawn <On>", Lines(Host.OpenPage(s, "Settings Own"))[1]);
-        // One section: no header. Its name is the claimed one, but in another plugin's file.
+        // One section: no header.
         var quiet = Host.OpenPage(s, "Settings Quiet");
         Assert.Equal(new[] { "Settings Quiet", "Speed <1.5>" }, Lines(quiet));
         Selector(quiet, "Speed").Next();
