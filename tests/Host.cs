@@ -27,6 +27,8 @@ public static class Host
         if (_booted) return;
         _booted = true;
         Paths.ConfigPath = ConfigPath;
+        // A fresh config folder, as on a first start.
+        if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath, true);
         Directory.CreateDirectory(ConfigPath);
         GameBuilders.UISystems();
         GameBuilders.LatinFont();
