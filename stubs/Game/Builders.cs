@@ -189,17 +189,23 @@ public static class GameBuilders
 
     // ------------------------------------------------------------ mission HUD
 
-    /// <summary>The mission HUD as the game shows it mid-run, with the spell and scroll data it
-    /// draws from. Returns the HUD's root canvas.</summary>
+    /// <summary>The mission HUD as the game shows it mid-run, with an object a mod put on it
+    /// ("HealthDisplay_Panel/ModTimer") and the spell and scroll data it draws from. Returns the
+    /// HUD's root canvas.</summary>
     public static Canvas MissionHud()
     {
-        var orb = GameSprite("Spell_Orb", new Color32(90, 160, 255, 255));
-        SpellConfigurationRepository.Add(new SpellConfiguration { name = "Orb", SpellType = SpellType.Orb, IconContainer = new SpellIconContainer { DefaultIcon = orb } });
-        var fire = GameSprite("Spell_Fireball", new Color32(255, 120, 40, 255));
-        var types = new[] { ArtifactType.Echo, ArtifactType.Ember, ArtifactType.Ward, ArtifactType.Haste };
-        foreach (var t in types)
-            new ArtifactData { name = "Scroll_" + t, ArtifactType = t, Icon = GameSprite("Scroll_" + t, new Color32((byte)(60 * (int)t), 200, 120, 255)) };
-        new ArtifactData { name = "Scroll_Unfinished", ArtifactType = (ArtifactType)9 };
+        // The game loads its spell and scroll data once.
+        if (_fire == null)
+        {
+            var orb = GameSprite("Spell_Orb", new Color32(90, 160, 255, 255));
+            SpellConfigurationRepository.Add(new SpellConfiguration { name = "Orb", SpellType = SpellType.Orb, IconContainer = new SpellIconContainer { DefaultIcon = orb } });
+            _fire = GameSprite("Spell_Fireball", new Color32(255, 120, 40, 255));
+            var types = new[] { ArtifactType.Echo, ArtifactType.Ember, ArtifactType.Ward, ArtifactType.Haste };
+            foreach (var t in types)
+                new ArtifactData { name = "Scroll_" + t, ArtifactType = t, Icon = GameSprite("Scroll_" + t, new Color32((byte)(60 * (int)t), 200, 120, 255)) };
+            new ArtifactData { name = "Scroll_Unfinished", ArtifactType = (ArtifactType)9 };
+        }
+        var fire = _fire;
 
         var canvas = Canvas("HUD_Canvas");
         var root = canvas.transform;
@@ -211,8 +217,10 @@ public static class GameBuilders
         {
             var layout = Stretch($"Layout_{count}Slots", spells);
             layout.gameObject.AddComponent<HorizontalLayoutGroup>().spacing = 20;
-            layout.gameObject.SetActive(count == 3);
             for (var i = 0; i < count; i++) SpellSlotNode(layout, i, fire);
+            // The prefab is saved laid out, the layouts the game doesn't show included.
+            LayoutRebuilder.ForceRebuildLayoutImmediate(layout);
+            layout.gameObject.SetActive(count == 3);
         }
 
         var health = Node("HealthDisplay_Panel", root, new Vector2(0, 0), new Vector2(0, 0), new Vector2(400, 120), new Vector2(700, 120));
@@ -226,6 +234,9 @@ public static class GameBuilders
         Label(health, "HealthText", "90/118", 40);
         var dead = Stretch("Dead_Panel", health);
         dead.gameObject.AddComponent<Image>();
+        // An object a mod put into one of the game's panels.
+        var timer = Node("ModTimer", health, new Vector2(0, 1), new Vector2(0, 1), new Vector2(120, 60), new Vector2(200, 80));
+        Picture(timer, "Icon", GameSprite("ModTimer_Icon", new Color32(250, 220, 60, 255), 4, 4), new Vector2(60, 60));
 
         // The party column and the teammate card it is filled from.
         var party = Node("PartyInfo_Panel", root, new Vector2(0, 1), new Vector2(0, 1), new Vector2(250, -500), new Vector2(420, 600));
@@ -274,6 +285,8 @@ public static class GameBuilders
         Stretch("Tutorial_Panel", root).gameObject.AddComponent<Image>();
         return canvas;
     }
+
+    private static Sprite? _fire;
 
     private static void SpellSlotNode(Transform layout, int index, Sprite spell)
     {
