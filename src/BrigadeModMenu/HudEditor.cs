@@ -51,6 +51,10 @@ public static class HudEditor {
         _nextLook = 0;
     }
 
+    /// <summary>A picture kept with the recording, by name (those under the elements' live roots
+    /// are kept), so an element's Build can draw it outside a mission; null when there is none.</summary>
+    public static Sprite? Picture(string name) => HudRecording.Named(name);
+
     internal static void Tick() {
         if (_layer != null) {
             if (_layer.WasCollected) Forget();
