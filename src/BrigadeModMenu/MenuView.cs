@@ -136,6 +136,10 @@ internal sealed class MenuView {
     // Called every frame. Every two seconds, drops views whose options are gone
     // and attaches to any new options screen.
     public static void TickAll() {
+        // A view whose panel went away while one of its fields was typed into lifts the pause it
+        // set, before the scan can drop it.
+        foreach (var view in Views)
+            if (view._typing && (view._root == null || view._root.WasCollected)) view.Typing();
         if (Time.unscaledTime >= _nextScan) {
             _nextScan = Time.unscaledTime + 2f;
             // Views whose options are gone are dropped. A working view is also dropped once its
