@@ -130,6 +130,7 @@ public sealed class HudTests : IDisposable
             _hud.gameObject.SetActive(true); // a mission: the editor's next look records its HUD
             Engine.Run(3.1f);
             Assert.True(File.Exists(Bin));
+            Engine.Run(0.3f); // the page's next refresh
             Assert.ThrowsAny<Exception>(() => Host.Row(page, note));
 
             Host.Click(Host.Row(page, "Edit the HUD layout").GetComponentInChildren<Button>()!);
