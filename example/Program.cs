@@ -87,7 +87,7 @@ static string Line(Transform row)
         if (t.name == "Reset" && t.GetComponent<Button>() != null) { sb.Append("(reset)  "); return; }
         var text = t.GetComponent<TMP_Text>();
         if (text != null && text.text.Length > 0)
-            sb.Append(t.GetComponent<Button>() != null || t.GetComponentInParent<Button>() != null && t.parent.GetComponent<ClickableButton>() != null
+            sb.Append(t.GetComponent<Button>() != null || t.parent?.GetComponent<Button>() != null
                 ? $"[ {text.text} ]  " : text.text + "  ");
         for (var i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
     }
