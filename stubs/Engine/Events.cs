@@ -31,8 +31,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         protected readonly List<Il2CppSystem.Delegate> Listeners = new();
-        public void RemoveAllListeners() => Listeners.Clear();
-        public int GetListenerCount() => Listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase

@@ -113,10 +113,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Alive.OfType<T>().ToArray();
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public class GameObject : Object
     {
@@ -261,9 +258,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; internal set; }
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -304,8 +298,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
-            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             InputSystem.InputSystem.BeginFrame();
             foreach (var b in Object.Alive.OfType<Behaviour>().ToArray())

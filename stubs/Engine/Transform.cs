@@ -56,7 +56,6 @@ namespace UnityEngine
             list.Insert(System.Math.Clamp(index, 0, list.Count), this);
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         /// <summary>A child by name, or a path of names separated by '/'.</summary>
         public Transform? Find(string path)

@@ -84,7 +84,7 @@ namespace UnityEngine.UI
         };
     }
 
-    public class Button : Selectable, ISubmitHandler
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
 
@@ -95,8 +95,6 @@ namespace UnityEngine.UI
             if (!IsInteractable()) return;
             onClick.Invoke();
         }
-
-        public void OnSubmit(BaseEventData eventData) => OnPointerClick(null!);
     }
 
     public class Slider : Selectable
@@ -138,13 +136,10 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new();
-        public TextAnchor childAlignment { get; set; }
         internal abstract void Arrange(RectTransform self);
         internal abstract float Preferred(RectTransform self, int axis);
     }
@@ -294,16 +289,10 @@ namespace UnityEngine.EventSystems
 {
     public enum MoveDirection { Left, Up, Right, Down, None }
 
-    public class BaseEventData { }
-    public class PointerEventData : BaseEventData { }
+    public class PointerEventData { }
 
     public interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
-    }
-
-    public interface ISubmitHandler
-    {
-        void OnSubmit(BaseEventData eventData);
     }
 }
