@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace BepInEx
 {
-    /// <summary>Marks a plugin class with its GUID, name and version, kept as given.</summary>
+    /// <summary>Marks a plugin class with its GUID, name and version; the GUID and name are kept as given.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = false)]
     public sealed class BepInPlugin : Attribute
     {
@@ -18,12 +18,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>A loaded plugin: its metadata and instance.</summary>
@@ -31,7 +29,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; } = null!;
         public object? Instance { get; set; }
-        public string? Location { get; set; }
     }
 
     public static class Paths
@@ -65,10 +62,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void LogInfo(object? data) => Print("Info", data);
-        public void LogMessage(object? data) => Print("Message", data);
         public void LogWarning(object? data) => Print("Warning", data);
         public void LogError(object? data) => Print("Error", data);
-        public void LogDebug(object? data) => Print("Debug", data);
 
         private void Print(string level, object? data)
         {

@@ -35,8 +35,6 @@ namespace BepInEx.Configuration
         /// <summary>Whether setting an entry to a different value saves the file at once.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public int Count => _entries.Count;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description ?? ""));
 
@@ -148,8 +146,6 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Check(section, nameof(section), isKey: false);
-            Check(key, nameof(key), isKey: true);
             Section = section;
             Key = key;
         }
@@ -157,21 +153,10 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
 
-        // Names that wouldn't read back the same from the file are refused.
-        private static void Check(string name, string param, bool isKey)
-        {
-            if (name == null) throw new ArgumentNullException(param);
-            if (name != name.Trim() || name.IndexOfAny(new[] { '\n', '\r' }) >= 0
-                || isKey && (name.Length == 0 || name.Contains('=') || name[0] is '#' or '['))
-                throw new ArgumentException($"Not a config {param} that reads back from the file: \"{name}\"", param);
-        }
-
         public bool Equals(ConfigDefinition? other)
             => other is not null && Section == other.Section && Key == other.Key;
         public override bool Equals(object? obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public static bool operator ==(ConfigDefinition? a, ConfigDefinition? b) => a?.Equals(b) ?? b is null;
-        public static bool operator !=(ConfigDefinition? a, ConfigDefinition? b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
@@ -188,8 +173,6 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public AcceptableValueBase? AcceptableValues { get; }
         public object[] Tags { get; }
-
-        public static ConfigDescription Empty { get; } = new("");
     }
 
     /// <summary>A bound setting, seen without its type.</summary>
@@ -202,7 +185,7 @@ namespace BepInEx.Configuration
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = description ?? ConfigDescription.Empty;
+            Description = description ?? new ConfigDescription("");
             if (Description.AcceptableValues is { } av && av.ValueType != settingType)
                 throw new ArgumentException(
                     $"{definition}: acceptable values of type {av.ValueType} don't fit a {settingType} setting");
@@ -288,7 +271,6 @@ namespace BepInEx.Configuration
 
         /// <summary>The nearest acceptable value to <paramref name="value"/>.</summary>
         public abstract object? Clamp(object? value);
-        public abstract bool IsValid(object? value);
 
         /// <summary>A comment line for the file describing the accepted values, or null.</summary>
         public virtual string? ToDescriptionString() => null;
@@ -318,9 +300,6 @@ namespace BepInEx.Configuration
             return v;
         }
 
-        public override bool IsValid(object? value)
-            => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
-
         public override string ToDescriptionString()
             => $"# Acceptable value range: From {ValueText.Write(MinValue, typeof(T))} to {ValueText.Write(MaxValue, typeof(T))}";
     }
@@ -337,10 +316,8 @@ namespace BepInEx.Configuration
 
         public T[] AcceptableValues { get; }
 
-        public override object? Clamp(object? value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object? value)
-            => value is T v && AcceptableValues.Any(a => a != null && a.Equals(v));
+        public override object? Clamp(object? value)
+            => value is T v && AcceptableValues.Any(a => a != null && a.Equals(v)) ? value : AcceptableValues[0];
 
         public override string ToDescriptionString()
             => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => ValueText.Write(v, typeof(T))));

@@ -1,8 +1,8 @@
 // Stand-in for Unity's Input System package: devices (keyboard, mouse, gamepad) made of named
 // controls, button state per frame, and input action assets with their maps and actions, written
-// for this project's callers. The host's part adds devices, presses and releases buttons (queued,
-// applied at the start of the next frame), sets the mouse position and scroll, and builds action
-// maps.
+// for this project's callers. The host's part adds and removes devices, presses and releases
+// buttons (queued, applied at the start of the next frame), sets the mouse position and scroll, and
+// builds action maps.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -31,7 +31,6 @@ namespace UnityEngine.InputSystem
         public InputDevice device => this as InputDevice ?? parent?.device!;
         /// <summary>"/Keyboard/f5", "/Gamepad/dpad/up".</summary>
         public string path => (parent?.path ?? "") + "/" + name;
-        public ReadOnlyCollection<InputControl> children => _children.AsReadOnly();
 
         protected T Add<T>(T child) where T : InputControl
         {
@@ -58,17 +57,14 @@ namespace UnityEngine.InputSystem
 
         public InputControl this[string path]
             => TryGetChildControl(path) ?? throw new KeyNotFoundException($"no control '{path}' under '{this.path}'");
-
-        public override string ToString() => path;
     }
 
-    /// <summary>A device: the root of its controls. The layout defaults to the class name.</summary>
+    /// <summary>A device: the root of its controls. The layout is the class name.</summary>
     public class InputDevice : InputControl
     {
-        public InputDevice(string? layout = null) : base("") => name = this.layout = layout ?? GetType().Name;
+        public InputDevice() : base("") => name = layout = GetType().Name;
 
         public string layout { get; }
-        public bool added => InputSystem.Devices.Contains(this);
 
         protected ButtonControl Button(string name, string displayName) => Add(new ButtonControl(name, displayName));
 
@@ -95,8 +91,7 @@ namespace UnityEngine.InputSystem
 
         public static Keyboard? current { get; private set; }
 
-        public Keyboard() : this(null) { }
-        protected Keyboard(string? layout) : base(layout)
+        public Keyboard()
         {
             for (var c = 'a'; c <= 'z'; c++) Button(c.ToString(), char.ToUpperInvariant(c).ToString());
             for (var i = 0; i <= 9; i++) Button("digit" + i, i.ToString());
@@ -117,16 +112,15 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse? current { get; private set; }
 
-        public Mouse() : this(null) { }
-        protected Mouse(string? layout) : base(layout)
+        public Mouse()
         {
             position = Add(new Vector2Control("position", "Position"));
             scroll = Add(new Vector2Control("scroll", "Scroll"));
             leftButton = Button("leftButton", "Left Button");
-            rightButton = Button("rightButton", "Right Button");
-            middleButton = Button("middleButton", "Middle Button");
-            backButton = Button("backButton", "Back");
-            forwardButton = Button("forwardButton", "Forward");
+            Button("rightButton", "Right Button");
+            Button("middleButton", "Middle Button");
+            Button("backButton", "Back");
+            Button("forwardButton", "Forward");
         }
 
         /// <summary>Screen position in pixels; stays where the host puts it.</summary>
@@ -134,51 +128,34 @@ namespace UnityEngine.InputSystem
         /// <summary>Wheel movement; the host's value lasts one frame.</summary>
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
-        public ButtonControl backButton { get; }
-        public ButtonControl forwardButton { get; }
 
         public override void MakeCurrent() => current = this;
         internal override void ClearCurrent() { if (current == this) current = null; }
     }
 
-    /// <summary>A gamepad; subclasses (a particular model) have their own layout name and count as gamepads.</summary>
+    /// <summary>A gamepad: face, shoulder, trigger, menu and stick buttons and a d-pad, found by name.</summary>
     public class Gamepad : InputDevice
     {
         public static Gamepad? current { get; private set; }
 
-        public Gamepad() : this(null) { }
-        protected Gamepad(string? layout) : base(layout)
+        public Gamepad()
         {
-            buttonSouth = Button("buttonSouth", "Button South");
+            Button("buttonSouth", "Button South");
             buttonEast = Button("buttonEast", "Button East");
-            buttonWest = Button("buttonWest", "Button West");
-            buttonNorth = Button("buttonNorth", "Button North");
-            leftShoulder = Button("leftShoulder", "Left Shoulder");
-            rightShoulder = Button("rightShoulder", "Right Shoulder");
-            leftTrigger = Button("leftTrigger", "Left Trigger");
-            rightTrigger = Button("rightTrigger", "Right Trigger");
-            start = Button("start", "Start");
-            select = Button("select", "Select");
-            leftStickPress = Button("leftStickPress", "Left Stick Press");
-            rightStickPress = Button("rightStickPress", "Right Stick Press");
-            dpad = Add(new DpadControl("dpad", "D-Pad"));
+            Button("buttonWest", "Button West");
+            Button("buttonNorth", "Button North");
+            Button("leftShoulder", "Left Shoulder");
+            Button("rightShoulder", "Right Shoulder");
+            Button("leftTrigger", "Left Trigger");
+            Button("rightTrigger", "Right Trigger");
+            Button("start", "Start");
+            Button("select", "Select");
+            Button("leftStickPress", "Left Stick Press");
+            Button("rightStickPress", "Right Stick Press");
+            Add(new DpadControl("dpad", "D-Pad"));
         }
 
-        public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
-        public ButtonControl leftShoulder { get; }
-        public ButtonControl rightShoulder { get; }
-        public ButtonControl leftTrigger { get; }
-        public ButtonControl rightTrigger { get; }
-        public ButtonControl start { get; }
-        public ButtonControl select { get; }
-        public ButtonControl leftStickPress { get; }
-        public ButtonControl rightStickPress { get; }
-        public DpadControl dpad { get; }
 
         public override void MakeCurrent() => current = this;
         internal override void ClearCurrent() { if (current == this) current = null; }
@@ -232,13 +209,10 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputActionMap> _maps = new();
 
-        public ReadOnlyCollection<InputActionMap> actionMaps => _maps.AsReadOnly();
-        public bool enabled => _maps.Any(m => m.enabled);
-
-        /// <summary>The map with that name (case-insensitive) or id; null, or an exception when asked for.</summary>
+        /// <summary>The map with that name (case-insensitive; ids aren't looked up); null, or an exception when asked for.</summary>
         public InputActionMap? FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
-            var found = _maps.FirstOrDefault(m => m.Is(nameOrId));
+            var found = _maps.FirstOrDefault(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase));
             if (found == null && throwIfNotFound)
                 throw new ArgumentException($"no action map '{nameOrId}' in '{name}'", nameof(nameOrId));
             return found;
@@ -248,19 +222,16 @@ namespace UnityEngine.InputSystem
         public InputActionMap AddActionMap(string mapName, params string[] actionNames)
         {
             if (FindActionMap(mapName) != null) throw new InvalidOperationException($"action map '{mapName}' already exists");
-            var map = new InputActionMap(mapName) { asset = this };
+            var map = new InputActionMap(mapName);
             foreach (var a in actionNames) map.AddAction(a);
             _maps.Add(map);
             return map;
         }
-
-        public void Enable() { foreach (var m in _maps) m.Enable(); }
-        public void Disable() { foreach (var m in _maps) m.Disable(); }
     }
 
     /// <summary>
     /// A named group of actions. <c>enabled</c> is derived, never stored: a map is enabled while any
-    /// of its actions is; Enable()/Disable() switch all of its actions.
+    /// of its actions is; Enable() switches all of its actions on.
     /// </summary>
     public class InputActionMap : Il2CppObjectBase
     {
@@ -269,38 +240,20 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name) => this.name = name;
 
         public string name { get; }
-        public Guid id { get; } = Guid.NewGuid();
-        public InputActionAsset? asset { get; internal set; }
         public ReadOnlyCollection<InputAction> actions => _actions.AsReadOnly();
         public bool enabled => _actions.Any(a => a.enabled);
 
-        public InputAction? FindAction(string nameOrId, bool throwIfNotFound = false)
-        {
-            var found = _actions.FirstOrDefault(a => a.Is(nameOrId));
-            if (found == null && throwIfNotFound)
-                throw new ArgumentException($"no action '{nameOrId}' in map '{name}'", nameof(nameOrId));
-            return found;
-        }
-
-        /// <summary>Host side: adds a disabled action.</summary>
+        /// <summary>Host side: adds a disabled action; the name must be new to the map (case-insensitive).</summary>
         public InputAction AddAction(string actionName)
         {
-            if (FindAction(actionName) != null) throw new InvalidOperationException($"action '{actionName}' already exists in '{name}'");
-            var action = new InputAction(actionName) { actionMap = this };
+            if (_actions.Any(a => string.Equals(a.name, actionName, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException($"action '{actionName}' already exists in '{name}'");
+            var action = new InputAction(actionName);
             _actions.Add(action);
             return action;
         }
 
         public void Enable() { foreach (var a in _actions) a.Enable(); }
-        public void Disable() { foreach (var a in _actions) a.Disable(); }
-
-        internal bool Is(string nameOrId) => NameOrId(name, id, nameOrId);
-
-        internal static bool NameOrId(string name, Guid id, string nameOrId)
-            => string.Equals(name, nameOrId, StringComparison.OrdinalIgnoreCase)
-               || (Guid.TryParse(nameOrId, out var g) && g == id);
-
-        public override string ToString() => (asset != null ? asset.name + ":" : "") + name;
     }
 
     public class InputAction : Il2CppObjectBase
@@ -308,16 +261,10 @@ namespace UnityEngine.InputSystem
         public InputAction(string name) => this.name = name;
 
         public string name { get; }
-        public Guid id { get; } = Guid.NewGuid();
-        public InputActionMap? actionMap { get; internal set; }
         public bool enabled { get; private set; }
 
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
-
-        internal bool Is(string nameOrId) => InputActionMap.NameOrId(name, id, nameOrId);
-
-        public override string ToString() => (actionMap != null ? actionMap.name + "/" : "") + name;
     }
 }
 
@@ -337,7 +284,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame => _pressedFrame == Time.frameCount;
         public bool wasReleasedThisFrame => _releasedFrame == Time.frameCount;
-        public float ReadValue() => isPressed ? 1f : 0f;
 
         /// <summary>Host side: the button goes down at the start of the next frame.</summary>
         public void Press() => InputStateQueue.Enqueue(this, true);
@@ -400,8 +346,6 @@ namespace UnityEngine.InputSystem.LowLevel
 
         public ButtonControl control { get; }
         public bool pressed { get; }
-
-        public override string ToString() => $"{control.path} {(pressed ? "down" : "up")}";
     }
 
     /// <summary>
@@ -413,9 +357,7 @@ namespace UnityEngine.InputSystem.LowLevel
     {
         private static readonly List<ButtonStateChange> Pending = new();
 
-        public static IReadOnlyList<ButtonStateChange> pending => Pending;
         public static void Enqueue(ButtonControl control, bool pressed) => Pending.Add(new ButtonStateChange(control, pressed));
-        public static void Clear() => Pending.Clear();
 
         internal static void Apply()
         {

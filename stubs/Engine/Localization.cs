@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes;
-using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.Tables;
 
 namespace UnityEngine.Localization
@@ -18,19 +17,14 @@ namespace UnityEngine.Localization
     {
         public LocaleIdentifier(string code) => Code = code;
         public string Code { get; }
-        public static implicit operator LocaleIdentifier(string code) => new(code);
-        public override string ToString() => Code ?? "";
     }
 
     public class Locale : ScriptableObject
     {
         public LocaleIdentifier Identifier { get; set; }
-        public string LocaleName { get => name; set => name = value; }
 
         /// <summary>Host side: a locale for the code, named after it.</summary>
         public static Locale CreateLocale(string code) => new() { Identifier = new LocaleIdentifier(code), name = code };
-
-        public override string ToString() => $"{name} ({Identifier.Code})";
     }
 
     /// <summary>A reference to one entry of one table collection.</summary>
@@ -39,28 +33,13 @@ namespace UnityEngine.Localization
     {
         public LocalizedString() { }
         public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
-            => SetReference(tableReference, entryReference);
+        {
+            TableReference = tableReference;
+            TableEntryReference = entryReference;
+        }
 
         public TableReference TableReference { get; set; }
         public TableEntryReference TableEntryReference { get; set; }
-        public bool IsEmpty => string.IsNullOrEmpty(TableReference.TableCollectionName)
-                               || (string.IsNullOrEmpty(TableEntryReference.Key) && TableEntryReference.KeyId == 0);
-
-        public void SetReference(TableReference table, TableEntryReference entry)
-        {
-            TableReference = table;
-            TableEntryReference = entry;
-        }
-
-        /// <summary>The entry's value in the selected locale, or null when the table or entry is missing.</summary>
-        public string? GetLocalizedString()
-        {
-            var table = LocalizationSettings.StringDatabase.GetTable(TableReference);
-            var entry = TableEntryReference.KeyId != 0 ? table?.GetEntry(TableEntryReference.KeyId) : table?.GetEntry(TableEntryReference.Key ?? "");
-            return entry?.Value;
-        }
-
-        public override string ToString() => $"{TableReference}/{TableEntryReference}";
     }
 }
 
@@ -99,13 +78,6 @@ namespace UnityEngine.Localization.Settings
             return table;
         }
 
-        /// <summary>Host side: forgets every table.</summary>
-        public void Clear()
-        {
-            foreach (var t in _tables) Object.DestroyImmediate(t);
-            _tables.Clear();
-        }
-
         private StringTable? Find(string collection, string code) => _tables.FirstOrDefault(t =>
             t.TableCollectionName == collection && string.Equals(t.LocaleIdentifier.Code, code, StringComparison.OrdinalIgnoreCase));
     }
@@ -119,18 +91,15 @@ namespace UnityEngine.Localization.Tables
     {
         public string TableCollectionName { get; private set; }
         public static implicit operator TableReference(string tableCollectionName) => new() { TableCollectionName = tableCollectionName };
-        public override string ToString() => TableCollectionName ?? "";
     }
 
-    /// <summary>Which entry: made from a key (KeyId 0) or from a key id (Key null).</summary>
+    /// <summary>Which entry: made from a key. KeyId is there for callers that read it; it stays 0.</summary>
     [Serializable]
     public struct TableEntryReference
     {
         public string? Key { get; private set; }
         public long KeyId { get; private set; }
         public static implicit operator TableEntryReference(string key) => new() { Key = key };
-        public static implicit operator TableEntryReference(long keyId) => new() { KeyId = keyId };
-        public override string ToString() => Key ?? "#" + KeyId;
     }
 
     /// <summary>One collection's strings in one locale.</summary>
@@ -140,7 +109,6 @@ namespace UnityEngine.Localization.Tables
 
         public string TableCollectionName { get; internal set; } = "";
         public LocaleIdentifier LocaleIdentifier { get; internal set; }
-        public IReadOnlyList<StringTableEntry> Entries => _entries;
 
         public StringTableEntry? GetEntry(string key) => string.IsNullOrEmpty(key) ? null : _entries.FirstOrDefault(e => e.Key == key);
         public StringTableEntry? GetEntry(long keyId) => keyId == 0 ? null : _entries.FirstOrDefault(e => e.KeyId == keyId);
@@ -166,8 +134,6 @@ namespace UnityEngine.Localization.Tables
         public string Key { get; }
         public long KeyId { get; }
         public string Value { get; set; } = "";
-        public string GetLocalizedString() => Value;
-        public override string ToString() => $"{Key} (#{KeyId}) = {Value}";
     }
 }
 
@@ -176,9 +142,6 @@ namespace UnityEngine.Localization.Components
     /// <summary>Carries the reference of the text it localizes.</summary>
     public class LocalizeStringEvent : MonoBehaviour
     {
-        public LocalizeStringEvent() { }
-        public LocalizeStringEvent(IntPtr pointer) : base(pointer) { }
-
         public LocalizedString StringReference { get; set; } = new();
     }
 }
