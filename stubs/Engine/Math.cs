@@ -58,7 +58,6 @@ namespace UnityEngine
         public float yMax => y + height;
         public Vector2 size => new(width, height);
         public Vector2 center => new(x + width / 2, y + height / 2);
-        public Vector2 position => new(x, y);
     }
 
     public struct Color

@@ -90,7 +90,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 position => TransformPoint(Vector3.zero);
 
         public Vector3 TransformPoint(Vector3 local)
         {
