@@ -90,7 +90,6 @@ namespace UnityEngine
             }
         }
 
-
         public Vector3 TransformPoint(Vector3 local)
         {
             var p = localPosition + new Vector3(local.x * localScale.x, local.y * localScale.y, local.z * localScale.z);
