@@ -38,6 +38,7 @@ public sealed class HudTests : IDisposable
         HudEditor.Close();
         if (_hud != null) Object.Destroy(_hud.gameObject);
         Engine.Frame();
+        (Screen.width, Screen.height) = (3840, 2160);
     }
 
     /// <summary>The mission HUD up, with the timer the builder puts in its health panel (an element
@@ -78,7 +79,7 @@ public sealed class HudTests : IDisposable
         return spots;
     }
 
-    private static Transform? Editor() => Object.FindObjectsOfType<Canvas>().FirstOrDefault(c => c.name == "BrigadeModMenu_HudEditor")?.transform;
+    private static Transform? Editor() => Object.FindObjectsOfType<RectTransform>().FirstOrDefault(c => c.name == "BrigadeModMenu_HudEditor");
 
     private static RectTransform Holder(string name) => (RectTransform)Editor()!.Find("Element_" + name)!;
     private static Vector2 Corner(RectTransform r, int i)
@@ -89,6 +90,7 @@ public sealed class HudTests : IDisposable
     }
 
     private static Vector2 Centre(RectTransform r) => (Corner(r, 0) + Corner(r, 2)) / 2;
+    private static (Vector2, Vector2) OnScreen(Transform r) => (Corner((RectTransform)r, 0), Corner((RectTransform)r, 2));
 
     private static void Drag(Vector2 from, Vector2 to)
     {
@@ -114,11 +116,13 @@ public sealed class HudTests : IDisposable
     private static void ClickReset() => Host.Click(Editor()!.Find("Toolbar/Reset")!.GetComponent<Button>()!);
     private static TMP_Text Text(Transform t, string path) => t.Find(path)!.GetComponent<TMP_Text>()!;
 
+    /// <summary>On a 1920×1080 screen, where the game's canvases are scaled by a half.</summary>
     [Fact]
     public void TheEditorOpensFromTheModsTabMovesResizesAndResetsTheElementsAndClosesBackToIt()
     {
         Host.Boot();
         File.Delete(Bin);
+        (Screen.width, Screen.height) = (1920, 1080);
         var (timer, panel) = Mission();
         _hud!.gameObject.SetActive(false); // between missions
         var options = Host.OpenOptions();
@@ -136,14 +140,17 @@ public sealed class HudTests : IDisposable
             Host.Click(Host.Row(page, "Edit the HUD layout").GetComponentInChildren<Button>()!);
             Engine.Frame();
             Assert.False(options.gameObject.activeInHierarchy);
-            Assert.NotNull(Editor()!.Find("Preview/HUD_Canvas/HealthDisplay_Panel/HealthText"));
+            var health = Editor()!.Find("Preview/HUD_Canvas/HealthDisplay_Panel")!;
+            Assert.NotNull(health.Find("HealthText"));
+            Assert.Equal(OnScreen(_hud.transform.Find("HealthDisplay_Panel")!), OnScreen(health));
             var holder = Holder("Tests.Timer");
             Assert.NotNull(holder.Find("Drawn"));
+            Assert.Equal(OnScreen(timer.Live), OnScreen(holder));
+            Assert.Equal(OnScreen(panel.Live), OnScreen(Holder("Tests.Panel")));
             var at = Centre(holder);
-            Assert.Equal(Centre(timer.Live), at);
 
             Drag(at, at + new Vector2(100, 50));
-            Assert.Equal(new Vector2(100, 50), timer.Offset);
+            Assert.Equal(new Vector2(200, 100), timer.Offset);
             Assert.Equal(at + new Vector2(100, 50), Centre(holder));
             var placed = timer.Places;
             Wheel(1);
@@ -155,14 +162,15 @@ public sealed class HudTests : IDisposable
             holder = Holder("Tests.Panel");
             Drag(Centre(holder), Centre(holder)); // a click picks it, and shows its corner
             var corner = Corner(holder, 3);
-            Drag(corner, corner + new Vector2(50, -30));
+            Drag(corner, corner + new Vector2(25, -15));
             Assert.Equal(new Vector2(350, 230), panel.Dims);
             Assert.Equal(new Vector2(350, 230), holder.sizeDelta);
             Assert.Equal(Vector2.zero, panel.Offset);
             ClickReset();
             Assert.Equal(new Vector2(300, 200), panel.Dims);
 
-            Tap(Keyboard.current!.GetChildControl<ButtonControl>("escape"));
+            Host.Click(Editor()!.Find("Toolbar/Done")!.GetComponent<Button>()!);
+            Engine.Frame();
             Assert.Null(Editor());
             Assert.True(Host.ModsPanel(options).gameObject.activeInHierarchy);
         }

@@ -87,30 +87,45 @@ public static class HudEditor {
         } catch { return null; }
     }
 
-    /// <summary>The live root's centre on the screen, less the element's offset.</summary>
+    /// <summary>The live root's centre in its canvas's units from the canvas's centre, less the
+    /// element's offset. The game's canvases share one scaler, so these are the editor's units too.</summary>
     private static void Measure(HudElement e, RectTransform live) {
         try {
             var corners = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(4);
             live.GetWorldCorners(corners);
-            var centre = new Vector2((corners[0].x + corners[2].x) / 2f - Screen.width / 2f, (corners[0].y + corners[2].y) / 2f - Screen.height / 2f);
+            var canvas = live.GetComponentInParent<Canvas>()!.rootCanvas.transform;
+            Vector2 centre = canvas.InverseTransformPoint((corners[0] + corners[2]) * 0.5f);
             Bases[e.Name] = centre - (e.GetOffset?.Invoke() ?? Vector2.zero);
         } catch (Exception ex) { ModMenuMod.Log.Warning("HUD element " + e.Name + ": " + ex.Message); }
     }
 
     // ------------------------------------------------------------ the editor
 
-    /// <summary>Opens the editor over the recorded HUD, hiding the options screen beneath.</summary>
+    /// <summary>Opens the editor over the recorded HUD, in the options screen's canvas (its scale,
+    /// raycaster and order are the game's own) with the canvas's other children hidden.</summary>
     public static void Open() {
         if (_layer != null) return;
         HiddenOptions.Clear();
+        Transform? host = null;
         foreach (var s in UnityEngine.Object.FindObjectsOfType<SettingsPanel>()) {
             var canvas = s.GetComponentInParent<Canvas>()?.rootCanvas;
-            if (canvas != null && canvas.gameObject.activeSelf) { canvas.gameObject.SetActive(false); HiddenOptions.Add(canvas.gameObject); }
+            if (canvas == null) continue;
+            host ??= canvas.transform;
+            for (var i = 0; i < canvas.transform.childCount; i++) {
+                var child = canvas.transform.GetChild(i).gameObject;
+                if (child.activeSelf) { child.SetActive(false); HiddenOptions.Add(child); }
+            }
         }
 
-        _layer = new GameObject("BrigadeModMenu_HudEditor");
-        _root = _layer.AddComponent<RectTransform>();
-        _layer.AddComponent<Canvas>();
+        if (host != null) {
+            _root = Widgets.Fill("BrigadeModMenu_HudEditor", host);
+            _layer = _root.gameObject;
+        } else {
+            // No options screen: a canvas of its own.
+            _layer = new GameObject("BrigadeModMenu_HudEditor");
+            _root = _layer.AddComponent<RectTransform>();
+            _layer.AddComponent<Canvas>();
+        }
         Widgets.Box("Backdrop", _root, new Color(0.08f, 0.08f, 0.1f, 1f));
         var preview = HudRecording.Build(Widgets.Fill("Preview", _root));
         if (preview != null)

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's Transform, RectTransform, Canvas and their 2D math, written
 // for this project's callers: hierarchy, sibling order, Find("a/b"), and rects, world corners and
 // InverseTransformPoint as plain 2D math (no rotation) from the root canvas's size, which is the
-// screen's.
+// screen's divided by the scale its canvas scaler gives it (its localScale).
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -148,7 +148,7 @@ namespace UnityEngine
         {
             get
             {
-                var size = IsScreenRoot ? new Vector2(Screen.width, Screen.height)
+                var size = IsScreenRoot ? new Vector2(Screen.width / localScale.x, Screen.height / localScale.y)
                     : Vector2.Scale(ParentSize(out _), anchorMax - anchorMin) + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
@@ -186,7 +186,7 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        /// <summary>Screen space is world space here: a screen-space-overlay canvas, scale 1.</summary>
+        /// <summary>Screen space is world space here: a screen-space-overlay canvas.</summary>
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera? cam = null)
         {
             var corners = new Il2CppStructArray<Vector3>(4);

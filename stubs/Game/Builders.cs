@@ -72,10 +72,12 @@ public static class GameBuilders
         return img;
     }
 
+    /// <summary>A root canvas, scaled as the game's canvas scaler scales it: the screen's width against 3840.</summary>
     private static Canvas Canvas(string name)
     {
         var root = new GameObject(name).AddComponent<RectTransform>();
         var canvas = root.gameObject.AddComponent<Canvas>();
+        root.localScale = new Vector3(Screen.width / 3840f, Screen.width / 3840f, 1);
         return canvas;
     }
 
