@@ -199,6 +199,7 @@ public class SettingsTests
         var changes = new List<string>();
         loud.OnEntryValueChanged.Subscribe((a, b) => changes.Add($"{a}>{b}"));
         loud.OnEntryValueChangedUntyped.Subscribe((a, b) => changes.Add($"untyped {a}>{b}"));
+        loud.OnEntryValueChanged.Subscribe((a, b) => changes.Add($"once {a}>{b}"), unsubscribeOnFirstInvocation: true);
 
         var s = Host.OpenOptions();
         var page = Host.OpenPage(s, "Mod Menu");
@@ -215,7 +216,7 @@ public class SettingsTests
         Assert.Contains("tsLoud = 5", File("BrigadeModMenu"));
         loud.Value = 5;
         loud.ResetToDefault();
-        Assert.Equal(new[] { "1>5", "untyped 1>5", "5>1", "untyped 5>1" }, changes);
+        Assert.Equal(new[] { "1>5", "once 1>5", "untyped 1>5", "5>1", "untyped 5>1" }, changes);
 
         loud.Value = 4;
         MelonPreferences.Save();
@@ -225,7 +226,7 @@ public class SettingsTests
         System.IO.File.WriteAllText(path, File("BrigadeModMenu").Replace("tsLoud = 4", "tsLoud = 3"));
         cat.LoadFromFile();
         Assert.Equal(3, loud.Value);
-        Assert.Equal(new[] { "1>4", "untyped 1>4", "4>3", "untyped 4>3" }, changes.Skip(4));
+        Assert.Equal(new[] { "1>4", "untyped 1>4", "4>3", "untyped 4>3" }, changes.Skip(5));
         Engine.Run(0.3f);
         Assert.Contains("Loudness <3>", Lines(page));
         Host.CloseOptions(s);

@@ -252,16 +252,23 @@ namespace MelonLoader
     // MelonEvent<T1,T2> in-place subscribe/unsubscribe.
     public sealed class MelonEvent<T1, T2>
     {
-        private readonly List<Action<T1, T2>> _handlers = new();
+        private readonly List<(Action<T1, T2> Handler, bool Once)> _handlers = new();
         public void Subscribe(Action<T1, T2> handler, int priority = 0, bool unsubscribeOnFirstInvocation = false)
-            => _handlers.Add(handler);   // priority+one-shot → plain subscribe
-        public void Unsubscribe(Action<T1, T2> handler) => _handlers.Remove(handler);
+            => _handlers.Add((handler, unsubscribeOnFirstInvocation));   // priority → subscription order
+        public void Unsubscribe(Action<T1, T2> handler)
+        {
+            var i = _handlers.FindIndex(h => h.Handler == handler);
+            if (i >= 0) _handlers.RemoveAt(i);
+        }
         internal void Invoke(T1 a, T2 b)
         {
-            // The snapshot lets a handler unsubscribe during the call. Each handler's exception is
-            // logged, and the rest still run.
+            // The snapshot lets a handler unsubscribe during the call. A one-shot handler is
+            // removed before it runs. Each handler's exception is logged, and the rest still run.
             foreach (var h in _handlers.ToArray())
-                try { h(a, b); } catch (Exception e) { UnityEngine.Debug.LogError(e.ToString()); }
+            {
+                if (h.Once) _handlers.Remove(h);
+                try { h.Handler(a, b); } catch (Exception e) { UnityEngine.Debug.LogError(e.ToString()); }
+            }
         }
     }
 
@@ -337,7 +344,7 @@ namespace BrigadeModMenu
                 {
                     Label = label,
                     Options = () => names,
-                    Get = () => Array.IndexOf(names, s.Get()?.ToString()),
+                    Get = () => Array.IndexOf(names, Convert.ToString(s.Get(), CultureInfo.InvariantCulture)),
                     Set = i => s.Set(s.Type.IsEnum
                         ? Enum.Parse(s.Type, names[i])
                         : Convert.ChangeType(names[i], s.Type, CultureInfo.InvariantCulture)),
