@@ -211,6 +211,9 @@ public sealed class HudTests : IDisposable
         var icon = HudEditor.Picture("ModTimer_Icon")!;
         Assert.NotEqual(timer.Live.GetComponentInChildren<Image>()!.sprite, icon);
         Assert.Equal(new Color32(250, 220, 60, 255), icon.texture.GetPixels32()[0]);
+        // A collected picture is read again from the file.
+        Object.DestroyImmediate(icon);
+        Assert.Equal(new Color32(250, 220, 60, 255), HudEditor.Picture("ModTimer_Icon")!.texture.GetPixels32()[0]);
 
         LocalizationSettings.StringDatabase.AddTable("HUD", "de").AddEntry("level_label", 0, "Stufe");
         Lang.Add("de", "Teammate", "Mitspieler");

@@ -298,7 +298,7 @@ namespace BrigadeModMenu
         private static bool LoadOnce()
         {
             // Sprites made from the recording can be collected; if any was, the file is read again.
-            if (_nodes != null && _sprites != null && _sprites.TrueForAll(s => s == null || !s.WasCollected)) return true;
+            if (_nodes != null && _sprites != null && _sprites.TrueForAll(s => s is null || !s.WasCollected)) return true;
             // Null entries stand for pictures that failed to decode, and they do not force a
             // reload.
             try
@@ -313,6 +313,8 @@ namespace BrigadeModMenu
                 r.ReadString(); // version
                 var count = r.ReadInt32();
                 var sprites = new List<Sprite>(count);
+                // The map is filled again with the fresh sprites, none of the collected ones kept.
+                ByName.Clear();
                 for (var i = 0; i < count; i++)
                 {
                     var name = r.ReadString();

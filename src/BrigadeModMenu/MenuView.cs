@@ -145,8 +145,13 @@ internal sealed class MenuView {
             // Views whose options are gone are dropped. A working view is also dropped once its
             // panel is destroyed, so the next scan attaches again. A failed view stays for as long
             // as its options live.
-            Views.RemoveAll(v => v._settings == null || v._settings.WasCollected
-                || (!v._failed && (v._root == null || v._root.WasCollected)));
+            Views.RemoveAll(v => {
+                var gone = v._settings == null || v._settings.WasCollected
+                    || (!v._failed && (v._root == null || v._root.WasCollected));
+                // A dropped view's selectors leave the panel and the persistent input router.
+                if (gone) v.UnregisterInputs();
+                return gone;
+            });
             foreach (var settings in UnityEngine.Object.FindObjectsOfType<SettingsPanel>())
                 Attach(settings);
         }
@@ -1110,13 +1115,14 @@ internal sealed class MenuView {
             }
         }
 
-        // The moving entry's own label takes the highlight colour.
+        // The moving entry's own label takes the highlight colour; the others keep their ticked
+        // or unticked colour.
         foreach (var row in _rows)
             for (var i = 0; row.OrderHolder != null && i < row.OrderLines.Count; i++) {
                 var moving = (_drag.HasValue && _drag.Value.Item1 == row && _drag.Value.Item2 == i)
                           || (_held.HasValue && _held.Value.Item1 == row && _held.Value.Item2 == i);
                 var label = row.OrderLines[i].Label;
-                if (label != null && moving) label.color = Gold;
+                if (label != null) label.color = moving ? Gold : row.OrderLines[i].Check?.enabled == true ? Color.white : Dim;
             }
     }
 
