@@ -996,7 +996,7 @@ internal sealed class MenuView {
             text.color = entry.On ? Color.white : Dim;
             text.overflowMode = TextOverflowModes.Ellipsis;
             // The right inset of 100 leaves room for the ≡ grip at the line's end.
-            Inset(text.rectTransform, ListPad + BoxSize + 30f, Gap);
+            Inset(text.rectTransform, ListPad + BoxSize + 30f, 100f);
             lineRow.Label = text;
 
             // Grab area: the line right of the box.
@@ -1177,7 +1177,7 @@ internal sealed class MenuView {
         var tex = new Texture2D(n, n, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
         tex.SetPixels32(px);
         tex.Apply();
-        var sprite = Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), Gap);
+        var sprite = Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), 100f);
         sprite.hideFlags = HideFlags.HideAndDontSave;
         return sprite;
     }
@@ -1255,7 +1255,7 @@ internal sealed class MenuView {
     private (Page, Button, TMP_Text, Image) ListItem(Page page) {
         var block = new GameObject("Mod").AddComponent<RectTransform>();
         block.SetParent(_listContent, false);
-        block.gameObject.AddComponent<LayoutElement>().preferredHeight = ListRowHeight;
+        block.gameObject.AddComponent<LayoutElement>().preferredHeight = ItemHeight;
         var bg = block.gameObject.AddComponent<Image>();
         bg.color = new Color(1, 1, 1, 0);
         var button = block.gameObject.AddComponent<Button>();
@@ -1410,7 +1410,7 @@ internal sealed class MenuView {
         row.SelectorRect = row.Selector.GetComponent<RectTransform>();
         // Every selector moves by the same 70, with or without a reset button, so all selectors
         // stand in one column.
-        row.SelectorRect.anchoredPosition += new Vector2(-70f, 0);
+        row.SelectorRect.anchoredPosition += new Vector2(-ResetRoom, 0);
         row.Selector.localizationMode = Selector.LocalizationMode.None; // already localized
 
         row.Focus = row.Selector;
@@ -1520,7 +1520,7 @@ internal sealed class MenuView {
         var tex = new Texture2D(n, n, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
         tex.SetPixels32(px);
         tex.Apply();
-        _resetIcon = Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), Gap);
+        _resetIcon = Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f), 100f);
         _resetIcon.hideFlags = HideFlags.HideAndDontSave;
         return _resetIcon;
     }
@@ -1552,8 +1552,8 @@ internal sealed class MenuView {
                 r.anchorMin = r.anchorMax = new Vector2(0, 0.5f);
                 r.pivot = new Vector2(0f, 0.5f);
                 // Buttons sit 600 apart and are 560 wide, which leaves 40 between them.
-                r.anchoredPosition = new Vector2(i * 600, 0);
-                r.sizeDelta = new Vector2(560, r.sizeDelta.y);
+                r.anchoredPosition = new Vector2(i * (ButtonWidth + ButtonGap), 0);
+                r.sizeDelta = new Vector2(ButtonWidth, r.sizeDelta.y);
                 label = go.GetComponentInChildren<TMP_Text>(true);
                 var brush = go.GetComponent<Button>();
                 brush.onClick.AddListener((UnityAction)new Action(() => Click(spec)));
@@ -1562,11 +1562,11 @@ internal sealed class MenuView {
                 label = Text(block, "Button", 46f);
                 label.color = Gold;
                 label.raycastTarget = true;
-                label.rectTransform.anchoredPosition = new Vector2(i * 600, 0);
+                label.rectTransform.anchoredPosition = new Vector2(i * (ButtonWidth + ButtonGap), 0);
                 // The anchors are collapsed to the left-middle point, so sizeDelta is an absolute
                 // 560 × 100 box.
                 label.rectTransform.anchorMax = label.rectTransform.anchorMin;
-                label.rectTransform.sizeDelta = new Vector2(560, Gap);
+                label.rectTransform.sizeDelta = new Vector2(ButtonWidth, 100f);
                 var brush = label.gameObject.AddComponent<Button>();
                 brush.onClick.AddListener((UnityAction)new Action(() => Click(spec)));
                 button = brush;
