@@ -171,23 +171,23 @@ internal sealed class MenuView {
         var first = tabs[0]!;
         // Our tab goes in front of the last one.
         var base_ = tabs[tabs.Count - 1]!;
-        var tabSource = ((Component)first.Button!).transform.parent;
+        var tabSource = first.Button!.transform.parent;
 
         // Our tab button, cloned from the first one.
-        var buttonGo = UnityEngine.Object.Instantiate(((Component)first.Button!).gameObject, tabSource, false);
+        var buttonGo = UnityEngine.Object.Instantiate(first.Button!.gameObject, tabSource, false);
         buttonGo.name = "BrigadeModMenu_Button";
         _tabGo = buttonGo;
         // Taking the last tab's sibling index pushes that tab one place down, so the new button
         // sits just before it. That matches the list insert below.
-        buttonGo.transform.SetSiblingIndex(((Component)base_.Button!).transform.GetSiblingIndex());
+        buttonGo.transform.SetSiblingIndex(base_.Button!.transform.GetSiblingIndex());
         Clean(buttonGo);
         var label = buttonGo.GetComponentInChildren<TMP_Text>(true);
         if (label != null) label.text = Lang.T("Mods");
         var tab = buttonGo.GetComponent<SelectableButton>()!;
 
         // Our panel: a clone of the first tab's panel, stripped of its rows.
-        var mainPanel = ((Component)first.Panel!).transform;
-        var panelGo = UnityEngine.Object.Instantiate(((Component)mainPanel).gameObject, mainPanel.parent, false);
+        var mainPanel = first.Panel!.transform;
+        var panelGo = UnityEngine.Object.Instantiate(mainPanel.gameObject, mainPanel.parent, false);
         panelGo.name = "BrigadeModMenu_Panel";
         panelGo.SetActive(false);
         // Walks backwards because DestroyImmediate removes the child at once and shifts the later
@@ -217,7 +217,7 @@ internal sealed class MenuView {
         _sub = sub;
         LinkTab(tab, tabs);
 
-        ((ButtonInteractionHook)tab).OnClicked = DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(
+        tab.OnClicked = DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(
             () => _settings.ShowSubPanel(sub)));
 
         var settings = _settings; // never read off a dying menu
@@ -251,7 +251,7 @@ internal sealed class MenuView {
             for (var i = 0; subs != null && i < subs.Count; i++) {
                 var sub = subs[i];
                 if (sub?.Panel == null
-                    || ((UnityEngine.Object)sub.Panel).name.IndexOf(panelName, StringComparison.OrdinalIgnoreCase) < 0)
+                    || sub.Panel.name.IndexOf(panelName, StringComparison.OrdinalIgnoreCase) < 0)
                     continue;
                 // Clears every view's page-focus flag first. Otherwise Update would see a closed
                 // Mods page that still held the focus and switch the options straight back to the
@@ -329,7 +329,7 @@ internal sealed class MenuView {
         // either stands in for the other where one is missing.
         ClickableButton? apply = null, reset = null;
         foreach (var b in _settings.GetComponentsInChildren<ClickableButton>(true)) {
-            var name = ((UnityEngine.Object)b).name.ToLowerInvariant();
+            var name = b.name.ToLowerInvariant();
             // Checked in this order, so a name containing both "reset" and "apply" counts as the
             // reset button. `else` keeps one button from filling both slots.
             if (reset == null && name.Contains("reset")) reset = b;
@@ -343,7 +343,7 @@ internal sealed class MenuView {
 
     private GameObject? ButtonTemplate(ClickableButton? source, string name) {
         if (source == null) return null;
-        var go = UnityEngine.Object.Instantiate(((Component)source).gameObject, _holder, false);
+        var go = UnityEngine.Object.Instantiate(source.gameObject, _holder, false);
         go.name = name;
         Clean(go);
         var button = go.GetComponent<Button>();
@@ -882,7 +882,7 @@ internal sealed class MenuView {
             if (row.Input == null || row.Input.WasCollected) continue;
             var focused = !row.Input.WasCollected && row.Input.isFocused;
             typing |= focused;
-            if (((Transform)row.Input.transform).Find("Line")?.GetComponent<Image>() is { } line) {
+            if (row.Input.transform.Find("Line")?.GetComponent<Image>() is { } line) {
                 line.color = focused ? Gold : new Color(1f, 1f, 1f, 0.2f);
             }
         }
