@@ -170,7 +170,7 @@ internal sealed class MenuView {
         if (tabs == null || tabs.Count == 0) throw new InvalidOperationException("Options has no tabs");
         var first = tabs[0]!;
         // Our tab goes in front of the last one.
-        var base_ = tabs[tabs.Count - 1]!;
+        var last = tabs[tabs.Count - 1]!;
         var tabSource = first.Button!.transform.parent;
 
         // Our tab button, cloned from the first one.
@@ -179,7 +179,7 @@ internal sealed class MenuView {
         _tabGo = buttonGo;
         // Taking the last tab's sibling index pushes that tab one place down, so the new button
         // sits just before it. That matches the list insert below.
-        buttonGo.transform.SetSiblingIndex(base_.Button!.transform.GetSiblingIndex());
+        buttonGo.transform.SetSiblingIndex(last.Button!.transform.GetSiblingIndex());
         Clean(buttonGo);
         var label = buttonGo.GetComponentInChildren<TMP_Text>(true);
         if (label != null) label.text = Lang.T("Mods");
@@ -548,19 +548,18 @@ internal sealed class MenuView {
         rect.GetWorldCorners(corners);
         var viewport = _pageScroll!.viewport;
         var bottomLeft = viewport.InverseTransformPoint(corners[0]);
-        var topRight = viewport.InverseTransformPoint(corners[1]);
-        var midLeft = viewport.InverseTransformPoint(corners[0]);
-        var midRight = viewport.InverseTransformPoint(corners[2]);
+        var topLeft = viewport.InverseTransformPoint(corners[1]);
+        var topRight = viewport.InverseTransformPoint(corners[2]);
 
         const float pad = 30f; // horizontal, width
         const float pady = 6f; // vertical, height
         _frame.anchorMin = _frame.anchorMax = _frame.pivot = new Vector2(0.5f, 0.5f);
-        var left = midLeft.x - pad;
-        var right = midRight.x + 20f;
+        var left = bottomLeft.x - pad;
+        var right = topRight.x + 20f;
         // The frame is anchored at the viewport's centre, so the centre offset is subtracted from
         // viewport coordinates. It is 12 taller than the control (6 above and below).
-        _frame.anchoredPosition = new Vector2((left + right) / 2f - viewport.rect.center.x, (topRight.y + bottomLeft.y) / 2f - viewport.rect.center.y);
-        _frame.sizeDelta = new Vector2(right - left, (topRight.y - bottomLeft.y) + 2 * pady);
+        _frame.anchoredPosition = new Vector2((left + right) / 2f - viewport.rect.center.x, (topLeft.y + bottomLeft.y) / 2f - viewport.rect.center.y);
+        _frame.sizeDelta = new Vector2(right - left, (topLeft.y - bottomLeft.y) + 2 * pady);
     }
 
     // Frosts the mod list entry under the mouse, or the selected one.
@@ -636,8 +635,7 @@ internal sealed class MenuView {
         // Always at least one line tall, for the empty hint. For example, 0 entries give 96, and 3
         // give 3 × 96 = 288.
         var rows = Math.Max(1, count);
-        float height = rows * ListRowHeight;
-        row.ListHolder.GetComponent<LayoutElement>().preferredHeight = height;
+        row.ListHolder.GetComponent<LayoutElement>().preferredHeight = rows * ListRowHeight;
 
         if (count == 0) {
             var line = Line(row.ListHolder, 0, out _);
@@ -768,14 +766,14 @@ internal sealed class MenuView {
                 // first focus and only shown or hidden afterwards.
                 var bar = line.Background != null ? line.Background.transform.Find("Bar") : null;
                 if (focused && bar == null) {
-                    var go = new GameObject("Bar").AddComponent<Image>();
-                    go.rectTransform.SetParent(line.Background!.transform, false);
-                    go.rectTransform.anchorMin = Vector2.zero;
-                    go.rectTransform.anchorMax = new Vector2(0f, 1f);
-                    go.rectTransform.pivot = new Vector2(0f, 0.5f);
-                    go.rectTransform.sizeDelta = new Vector2(8f, 0);
-                    go.color = Gold;
-                    go.raycastTarget = false;
+                    var newBar = new GameObject("Bar").AddComponent<Image>();
+                    newBar.rectTransform.SetParent(line.Background!.transform, false);
+                    newBar.rectTransform.anchorMin = Vector2.zero;
+                    newBar.rectTransform.anchorMax = new Vector2(0f, 1f);
+                    newBar.rectTransform.pivot = new Vector2(0f, 0.5f);
+                    newBar.rectTransform.sizeDelta = new Vector2(8f, 0);
+                    newBar.color = Gold;
+                    newBar.raycastTarget = false;
                 } else if (bar != null && bar.gameObject.activeSelf != focused) {
                     bar.gameObject.SetActive(focused);
                 }
@@ -970,13 +968,13 @@ internal sealed class MenuView {
             box.sprite = BoxSprite();
             lineRow.Box = box.gameObject.AddComponent<Button>();
             lineRow.Box.targetGraphic = box;
-            var on = lineRow.Box.colors;
-            on.normalColor = Dim;
-            on.highlightedColor = on.selectedColor = Gold;
-            on.pressedColor = Color.white;
-            on.colorMultiplier = 1f;
-            on.fadeDuration = 0.05f;
-            lineRow.Box.colors = on;
+            var tint = lineRow.Box.colors;
+            tint.normalColor = Dim;
+            tint.highlightedColor = tint.selectedColor = Gold;
+            tint.pressedColor = Color.white;
+            tint.colorMultiplier = 1f;
+            tint.fadeDuration = 0.05f;
+            lineRow.Box.colors = tint;
             lineRow.Box.onClick.AddListener((UnityAction)new Action(() => Tick(row, index)));
 
             var check = new GameObject("Check").AddComponent<Image>();
@@ -1000,22 +998,22 @@ internal sealed class MenuView {
             lineRow.Label = text;
 
             // Grab area: the line right of the box.
-            var grip = new GameObject("Grab").AddComponent<Image>();
-            grip.rectTransform.SetParent(line, false);
+            var grab = new GameObject("Grab").AddComponent<Image>();
+            grab.rectTransform.SetParent(line, false);
             // The grab area starts at 104, just right of the box, and covers the text that starts
             // at 114.
-            Inset(grip.rectTransform, ListPad + BoxSize + 20f, 0);
+            Inset(grab.rectTransform, ListPad + BoxSize + 20f, 0);
             // Fully transparent, but it still receives clicks for the Button.
-            grip.color = new Color(1, 1, 1, 0f);
-            lineRow.Grab = grip.gameObject.AddComponent<Button>();
-            lineRow.Grab.targetGraphic = grip;
+            grab.color = new Color(1, 1, 1, 0f);
+            lineRow.Grab = grab.gameObject.AddComponent<Button>();
+            lineRow.Grab.targetGraphic = grab;
             lineRow.Grab.transition = Selectable.Transition.None;
             lineRow.Grab.onClick.AddListener((UnityAction)new Action(() => PickUp(row, index)));
-            var grip2 = Text(line, "Grip", 50f);
-            grip2.text = "\u2261"; // ≡
-            grip2.color = Dim;
-            grip2.alignment = TextAlignmentOptions.MidlineRight;
-            Inset(grip2.rectTransform, 0, ListPad);
+            var gripText = Text(line, "Grip", 50f);
+            gripText.text = "\u2261"; // ≡
+            gripText.color = Dim;
+            gripText.alignment = TextAlignmentOptions.MidlineRight;
+            Inset(gripText.rectTransform, 0, ListPad);
 
             row.OrderLines.Add(lineRow);
         }
@@ -1133,11 +1131,11 @@ internal sealed class MenuView {
         if (_box != null && !_box.WasCollected) return _box;
         var px = new Color32[64 * 64];
         // A rounded square outline: centre, half size, corner radius, thickness.
-        float c = 31.5f, c_ = 30f, r = 10f, t = 4f;
+        float c = 31.5f, half = 30f, r = 10f, t = 4f;
         for (var y = 0; y < 64; y++)
             for (var x = 0; x < 64; x++) {
-                var dx = Mathf.Abs(x - c) - (c_ - r);
-                var dy = Mathf.Abs(y - c) - (c_ - r);
+                var dx = Mathf.Abs(x - c) - (half - r);
+                var dy = Mathf.Abs(y - c) - (half - r);
                 var q = new Vector2(Mathf.Max(dx, 0f), Mathf.Max(dy, 0f)).magnitude + Mathf.Min(Mathf.Max(dx, dy), 0f) - r;
                 // Opaque within `t` inside the edge.
                 var a = Mathf.Clamp01(0.5f - q) * Mathf.Clamp01(q + t + 0.5f);
@@ -1512,8 +1510,8 @@ internal sealed class MenuView {
             // The ring, left open between `to` and `from`.
             float ring = Mathf.Clamp01(Mathf.Min(d - ri, ro - d) + 0.5f);
             if (deg > to && deg < from) ring = 0f;
-            float head3 = InTriangle(new Vector2(x, y), head, tipO, tipI) ? 1f : 0f;
-            float shade = Mathf.Max(ring, head3);
+            float arrow = InTriangle(new Vector2(x, y), head, tipO, tipI) ? 1f : 0f;
+            float shade = Mathf.Max(ring, arrow);
             px[y * n + x] = new Color32(255, 255, 255, (byte)(shade * 255));
         }
 
@@ -1555,9 +1553,9 @@ internal sealed class MenuView {
                 r.anchoredPosition = new Vector2(i * (ButtonWidth + ButtonGap), 0);
                 r.sizeDelta = new Vector2(ButtonWidth, r.sizeDelta.y);
                 label = go.GetComponentInChildren<TMP_Text>(true);
-                var brush = go.GetComponent<Button>();
-                brush.onClick.AddListener((UnityAction)new Action(() => Click(spec)));
-                button = brush;
+                var clickable = go.GetComponent<Button>();
+                clickable.onClick.AddListener((UnityAction)new Action(() => Click(spec)));
+                button = clickable;
             } else {
                 label = Text(block, "Button", 46f);
                 label.color = Gold;
@@ -1567,9 +1565,9 @@ internal sealed class MenuView {
                 // 560 × 100 box.
                 label.rectTransform.anchorMax = label.rectTransform.anchorMin;
                 label.rectTransform.sizeDelta = new Vector2(ButtonWidth, 100f);
-                var brush = label.gameObject.AddComponent<Button>();
-                brush.onClick.AddListener((UnityAction)new Action(() => Click(spec)));
-                button = brush;
+                var clickable = label.gameObject.AddComponent<Button>();
+                clickable.onClick.AddListener((UnityAction)new Action(() => Click(spec)));
+                button = clickable;
             }
             // Each button gets its own Row. LinkNavigation joins consecutive rows of the same
             // ButtonItem into one line.
