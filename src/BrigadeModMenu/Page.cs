@@ -34,8 +34,8 @@ public sealed class Page {
         => Add(new OptionItem {
             Label = label, Options = () => OnOff,
             Get = () => get() ? 0 : 1, Set = i => set(i == 0),
-            IsDefault = defaultValue == null ? null : (Func<bool>)(() => get() == defaultValue.Value),
-            Reset = defaultValue == null ? null : (Action)(() => set(defaultValue.Value))
+            IsDefault = defaultValue == null ? null : () => get() == defaultValue.Value,
+            Reset = defaultValue == null ? null : () => set(defaultValue.Value)
         });
     public Page Toggle(string label, Func<bool> get, Action<bool> set, bool? defaultValue = null)
         => Toggle(() => label, get, set, defaultValue);
@@ -44,8 +44,8 @@ public sealed class Page {
     public Page Choice(Func<string> label, Func<IList<string>> options, Func<int> get, Action<int> set, int? defaultValue = null)
         => Add(new OptionItem {
             Label = label, Options = options, Get = get, Set = set,
-            IsDefault = defaultValue == null ? null : (Func<bool>)(() => get() == defaultValue.Value),
-            Reset = defaultValue == null ? null : (Action)(() => set(defaultValue.Value))
+            IsDefault = defaultValue == null ? null : () => get() == defaultValue.Value,
+            Reset = defaultValue == null ? null : () => set(defaultValue.Value)
         });
     public Page Choice(string label, IList<string> options, Func<int> get, Action<int> set, int? defaultValue = null)
         => Choice(() => label, () => options, get, set, defaultValue);
@@ -307,8 +307,8 @@ internal static class Numbers {
             },
             Get = () => { float now = get(); return shown.FindIndex(v => Math.Abs(v - now) < 0.0001f); },
             Set = i => { if (i >= 0 && i < shown.Count) set(shown[i]); },
-            IsDefault = defaultValue == null ? null : (Func<bool>)(() => Math.Abs(get() - defaultValue.Value) < 0.0001f),
-            Reset = defaultValue == null ? null : (Action)(() => set(defaultValue.Value)),
+            IsDefault = defaultValue == null ? null : () => Math.Abs(get() - defaultValue.Value) < 0.0001f,
+            Reset = defaultValue == null ? null : () => set(defaultValue.Value),
         };
     }
 }
