@@ -237,8 +237,8 @@ internal static class HudRecorder
             Object.DestroyImmediate(content.GetChild(i).gameObject);
         // Spacing and padding are read from the live column's layout group. Without one, the
         // defaults are a step of 10 and no padding.
-        var cased = stock.content != null ? stock.content.GetComponent<VerticalLayoutGroup>() : null;
-        float step = cased != null ? cased.spacing : 10, top = cased != null ? -cased.padding.top : 0, left = cased != null ? cased.padding.left : 0;
+        var columnLayout = stock.content != null ? stock.content.GetComponent<VerticalLayoutGroup>() : null;
+        float step = columnLayout != null ? columnLayout.spacing : 10, top = columnLayout != null ? -columnLayout.padding.top : 0, left = columnLayout != null ? columnLayout.padding.left : 0;
         for (int i = 0; i < 3; i++)
         {
             var square = Object.Instantiate(player, content, false);

@@ -162,7 +162,7 @@ namespace BrigadeModMenu
             {
                 o.Write(w.Sprite(img.sprite));
                 o.Write((int)img.type);
-                C(o, img.color);
+                Col(o, img.color);
                 o.Write((int)img.fillMethod);
                 o.Write(img.fillAmount);
                 o.Write(img.fillOrigin);
@@ -183,7 +183,7 @@ namespace BrigadeModMenu
                 o.Write(text.enableAutoSizing);
                 o.Write(text.fontSizeMin);
                 o.Write(text.fontSizeMax);
-                C(o, text.color);
+                Col(o, text.color);
                 o.Write((int)text.alignment);
                 o.Write((int)text.fontStyle);
                 o.Write((int)text.textWrappingMode);
@@ -242,7 +242,7 @@ namespace BrigadeModMenu
             o.Write(v.y);
         }
 
-        private static void C(BinaryWriter o, Color c)
+        private static void Col(BinaryWriter o, Color c)
         {
             o.Write(c.r);
             o.Write(c.g);

@@ -84,7 +84,7 @@ public static class Lang {
 
     /// <summary>Translate lazily, at display time; for the mods' own delegates and values.</summary>
     public static Func<string>? Of(Func<string>? english) =>
-        english == null ? (Func<string>?) null : () => T(english());
+        english == null ? null : () => T(english());
 
     /// <summary>One translation of an English text into a language code.</summary>
     public static void Add(string code, string english, string text) {
@@ -243,9 +243,9 @@ public static class Lang {
         if (string.IsNullOrEmpty(own)) return;
         // Restoring comes first, so once the text is drawable again by the original font it goes
         // back, even though the current font also draws it.
-        if (OwnFont.TryGetValue(t.Pointer, out TMP_FontAsset? or) && or != null && !or.WasCollected
-            && t.font != or && (Plain(own) || Covers(or, own))) {
-            t.font = or;
+        if (OwnFont.TryGetValue(t.Pointer, out TMP_FontAsset? original) && original != null && !original.WasCollected
+            && t.font != original && (Plain(own) || Covers(original, own))) {
+            t.font = original;
             OwnFont.Remove(t.Pointer);
             return;
         }

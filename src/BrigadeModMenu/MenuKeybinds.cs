@@ -187,10 +187,10 @@ public static class Keybinds {
     private static List<ButtonControl>? Resolve(string? path) {
         if (string.IsNullOrEmpty(path))
             return null;
-        int version = InputSystem.devices.Count;
+        int deviceCount = InputSystem.devices.Count;
         // Any device count change drops every cached path, since controls may belong to a device
         // that left.
-        if (version != _devicesSeen) { Controls.Clear(); _devicesSeen = version; }
+        if (deviceCount != _devicesSeen) { Controls.Clear(); _devicesSeen = deviceCount; }
         if (Controls.TryGetValue(path, out List<ButtonControl>? cached))
             return cached;
         List<ButtonControl> controls = new List<ButtonControl>();
