@@ -15,7 +15,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests;
 
-/// <summary>The HUD recording (job 10) and the HUD layout editor (job 11), through the stand-in
+/// <summary>The HUD recording and the HUD layout editor, through the stand-in
 /// mission HUD with two mods' objects on it, the Options screen, mouse, keyboard and gamepad.</summary>
 public sealed class HudTests : IDisposable
 {
