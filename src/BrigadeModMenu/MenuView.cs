@@ -394,7 +394,7 @@ internal sealed class MenuView {
         var left = Margin + ListWidth + Gap;
         // The page frame starts 40 left of `left` (730 - 40 = 690) and is 1440 wide. The left
         // padding of 50 keeps the rows clear of that extra room.
-        _pageScroll = Scroller("Page", new Vector2(left - ButtonGap, -Margin), new Vector2(Width - left - Margin + ButtonGap, Height - 2 * Margin), RowSpacing, 50, 130, out _pageContent!);
+        _pageScroll = Scroller("Page", new Vector2(left - 40f, -Margin), new Vector2(Width - left - Margin + 40f, Height - 2 * Margin), RowSpacing, 50, 130, out _pageContent!);
     }
 
     // A masked viewport with a vertically laid-out content.
